@@ -1,0 +1,22 @@
+namespace AnalyticsHelper
+{
+    /// <summary>
+    /// Base command parsed from a pipe line; m_sData defaults to empty and is not set by any parser
+    /// shown.
+    /// </summary>
+    internal class Command (EventCommands m, string n = "")
+    {
+        public EventCommands m_Command = m;
+        public string m_sData = n;
+    }
+    /// <summary>
+    /// Carries the credentials and target bucket that the Start command delivers over the pipe.
+    /// </summary>
+    internal class StartCommand() : Command(EventCommands.START, "")
+    {
+        public string m_sAccessID = "";
+        public string m_sSecretKey = "";
+        public string m_sRegionEndpoint = "";
+        public string m_sBucketName = "";
+    }
+}
