@@ -76,8 +76,8 @@ namespace AnalyticsHelper
         }
 
         /// <summary>
-        /// Returns false only for Stop. bParseSuccess is inverted: true means the line was not
-        /// valid JSON.
+        /// Returns false only for Stop. bParseSuccess true means the line needs no command handling:
+        /// it was an event, already written to the file, or not valid JSON.
         /// </summary>
         private bool ProcessCommand(string pipeResult, ref bool bNeedSend, ref bool bForceShutdown)
         {
@@ -89,7 +89,8 @@ namespace AnalyticsHelper
             // 4f. If we couldn't parse the above string then it isn't a command, continue with the next line of data.
             if (bParseSuccess)
             {
-                // An unparsable line is dropped without triggering a send.
+                // An event line stays in the file and an unparsable line is dropped; neither
+                // triggers a send.
                 bNeedSend = false; // Just to be safe.
                 return true;
             }
@@ -120,9 +121,9 @@ namespace AnalyticsHelper
             string? startupPath = Path.GetDirectoryName(AppContext.BaseDirectory);
             if (startupPath is null) return;
 
-            // Builds Windows-style paths; an empty result leaves m_sEventDataPath empty, so files
-            // land in the working directory.
-            m_sEventDataPath = startupPath + "\\Data\\";
+            // Ends in a separator, as OpenFile appends the GUID; a missing startup path leaves
+            // m_sEventDataPath empty, so files land in the working directory.
+            m_sEventDataPath = Path.Combine(startupPath, "Data") + Path.DirectorySeparatorChar;
             if (!Path.Exists(m_sEventDataPath)) Directory.CreateDirectory(m_sEventDataPath);
         }
         public bool InitializePipe(string m)
@@ -283,7 +284,7 @@ namespace AnalyticsHelper
             if (startupPath is null) return;
 
             // The ID persists beside the executable so every run reports the same user.
-            string sFilePath = startupPath + "\\User ID";
+            string sFilePath = Path.Combine(startupPath, "User ID");
             UnicodeEncoding encoding = new();
             string userID;
 

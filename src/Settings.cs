@@ -54,7 +54,7 @@ namespace AnalyticsHelper
             string? startupPath = Path.GetDirectoryName(AppContext.BaseDirectory);
             if (startupPath is null) return;
 
-            string sFilePath = startupPath + "\\config.xml";
+            string sFilePath = Path.Combine(startupPath, "config.xml");
             // A missing config leaves all defaults, including real uploads and encryption on.
             if (!File.Exists(sFilePath)) return;
 
