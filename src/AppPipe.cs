@@ -36,8 +36,10 @@ namespace AnalyticsHelper
                 return null;
 
             // Returns null once the host closes its end, which the main loop treats as an empty
-            // line.
-            return await m_PipeStream.ReadLineAsync();
+            // line; the client is closed then, so IsPipeAlive reports false on every platform.
+            string? sLine = await m_PipeStream.ReadLineAsync();
+            if (sLine is null) m_PipeClient?.Close();
+            return sLine;
         }
 
         private string m_sPipeName = "";
