@@ -242,6 +242,7 @@ namespace AnalyticsHelper
                 return ProcessPipeCommand(jsonData);
             
             OutputJSONNode(jsonData);
+            bParseSuccess = true;
             return null;
         }
         public Command? ProcessPipeCommand(JsonNode node)
