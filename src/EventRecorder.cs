@@ -311,13 +311,14 @@ namespace AnalyticsHelper
                 if (Value is null) 
                     continue;
 
-                // Nested arrays reuse the current index without incrementing it, so the next
-                // element takes the same index.
+                // A nested array takes the current index as its prefix, e.g. "n.1.0", and the next
+                // element takes the index after it.
                 if (Value.GetType().IsEquivalentTo(typeof(JsonArray)))
                 {
                     // I hope we dont get here. That's not a fan option
                     string sArraySub = $"{sKey}.{i}";
                     OutputJSONArray(sArraySub, (JsonArray)Value);
+                    i++;
                     continue;
                 }
 
