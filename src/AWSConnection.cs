@@ -39,9 +39,17 @@ namespace AnalyticsHelper
             if (n is null) return false;
             if (m_S3Client is null) return false;
 
-            // Blocks on the async upload; an S3 exception propagates to the caller rather than
-            // turning into false.
-            bool result = UploadStreamAsync(m_S3Client, m_sBucketName, m, n).Result;
+            // Blocks on the async upload; an S3 or network exception counts as a failed upload,
+            // so the caller keeps the file for a later send.
+            bool result = false;
+            try
+            {
+                result = UploadStreamAsync(m_S3Client, m_sBucketName, m, n).Result;
+            }
+            catch (Exception ex)
+            {
+                Settings.Log(ex.Message);
+            }
             if (!result)
             {
                 Settings.Log("Failed to upload " + m + ".");

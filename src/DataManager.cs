@@ -233,26 +233,33 @@ namespace AnalyticsHelper
                 if (file == m_EventRecorder.GetFileName()) // skip if the current file is open
                     continue;
             
-                // Files still locked by another process make File.Open throw, which ends the whole
-                // scan.
-                FileStream numFile = File.Open(file, FileMode.Open);
-                // A file shorter than 10 bytes cannot hold even the IV plus one block, so it is
-                // treated as uploaded and deleted.
-                if (numFile.Length < 10) // Our smallest chunk we have some event, so there cannot be anything in here.
+                // A file still locked by another process, or one that fails to decrypt, is skipped
+                // and tried again on the next scan.
+                try
                 {
+                    using FileStream numFile = File.Open(file, FileMode.Open);
+                    // A file shorter than 10 bytes cannot hold even the IV plus one block, so it is
+                    // treated as uploaded and deleted.
+                    if (numFile.Length < 10) // Our smallest chunk we have some event, so there cannot be anything in here.
+                    {
+                        numFile.Close();
+                        HandleLingeringFile(file, true);
+                        continue;
+                    }
+
+                    Stream? fileStreamDecrypted = m_EventRecorder.DecryptStream(numFile);
+                    bool success = false;
+                    if (fileStreamDecrypted is not null)
+                        success = m_AWSConnection.UploadData(Path.GetFileName(file), fileStreamDecrypted);
+
                     numFile.Close();
-                    HandleLingeringFile(file, true);
-                    continue;
+
+                    HandleLingeringFile(file, success);
                 }
-
-                Stream? fileStreamDecrypted = m_EventRecorder.DecryptStream(numFile);
-                bool success = false;
-                if (fileStreamDecrypted is not null)
-                    success = m_AWSConnection.UploadData(Path.GetFileName(file), fileStreamDecrypted);
-
-                numFile.Close();
-
-                HandleLingeringFile(file, success);
+                catch (Exception ex)
+                {
+                    Settings.Log("Failed to send " + file + ": " + ex.Message);
+                }
             }
         }
         void HandleLingeringFile(string sFilePath, bool isSuccess)

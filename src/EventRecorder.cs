@@ -220,9 +220,12 @@ namespace AnalyticsHelper
             catch (Exception)
             {
                 // A simple cheap check to see if we (accidentally) send invalid
-                // json data.
+                // json data, in debug builds only; a released helper logs and drops the line.
+#if DEBUG
                 System.Diagnostics.Debugger.Launch();
                 System.Diagnostics.Debugger.Break();
+#endif
+                Settings.Log("ERROR: Failed to parse JSON.");
 
                 bParseSuccess = true;
                 return null;
@@ -323,8 +326,12 @@ namespace AnalyticsHelper
                 }
 
                 // Array items become keys with an index suffix, e.g. "list.0", "list.1"; a null
-                // item is skipped and takes no index.
-                OutputJSONElement($"{sKey}.{i}", Value);
+                // item is skipped and takes no index. An object item is flattened under its index,
+                // e.g. "list.0.id".
+                if (Value.GetType().IsEquivalentTo(typeof(JsonObject)))
+                    OutputJSONNode(Value, $"{sKey}.{i}.");
+                else
+                    OutputJSONElement($"{sKey}.{i}", Value);
                 i++;
             }
         }
@@ -354,9 +361,9 @@ namespace AnalyticsHelper
                 // 1. Check if oNode has a decimal by converting it to string and checking:
                 bool bNodeIsDecimal = oNode.ToJsonString().IndexOf('.') != -1 ? true : false;
 
-                // 2. Check if we are comparing a whole number, if so do not apply the supplemental decimals otherwise apply
+                // 2. Check if we are comparing a whole number, if so write it as given, so no digits are lost, otherwise apply
                 //decimals in a specific format:
-                string sValueString = FormatNumberValue(oNode.GetValue<double>(), bNodeIsDecimal);
+                string sValueString = bNodeIsDecimal ? FormatNumberValue(oNode.GetValue<double>(), true) : oNode.ToJsonString();
                 m_JsonWriter.WriteRawValue(sValueString, true);
 
                 return;
@@ -403,9 +410,9 @@ namespace AnalyticsHelper
                 return flValue.ToString(m_enUS);
             }
 
-            // Very large whole doubles format in exponent notation, and appending ".0" then yields
-            // invalid raw JSON.
-            return flValue.ToString(m_enUS) + ".0";
+            // Fixed-point, so very large whole doubles keep their digits instead of exponent
+            // notation, to which ".0" could not be appended.
+            return flValue.ToString("F1", m_enUS);
         }
         public double GetFileSpoolingTime()
         {
@@ -417,9 +424,9 @@ namespace AnalyticsHelper
 
         private string GetDateTimeAsString(DateTime dTime)
         {
-            // Local time is written with a literal Z, so the suffix does not mean the value is
-            // UTC.
-            return dTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            // Converted to UTC to match the Z suffix; the culture is fixed so the calendar and
+            // separators are the same on every machine.
+            return dTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", m_enUS);
         }
         private string GetCurrentDateTimeString()
         {

@@ -1,6 +1,7 @@
 using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
+using System.Globalization;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -82,8 +83,8 @@ namespace AnalyticsHelper.Tests
         public void J2_EventsAreFlattenedIntoOneFileUntilSend()
         {
             RunHelper(m_sStart,
-                "{\"event\":\"start\",\"level\":{\"id\":3},\"items\":[\"sword\",\"shield\"],\"n\":[[1,2],[3],4]}",
-                "{\"kills\":2,\"time\":93.0}",
+                "{\"event\":\"start\",\"level\":{\"id\":3},\"items\":[\"sword\",\"shield\"],\"n\":[[1,2],[3],4],\"loot\":[{\"id\":7}]}",
+                "{\"kills\":2,\"time\":93.0,\"id\":12345678901234567891,\"far\":1.0e20}",
                 "not json",
                 "{\"Command\":\"Send\"}",
                 m_sStop);
@@ -92,7 +93,8 @@ namespace AnalyticsHelper.Tests
             Assert.Equal(3, (int)oSent["level.id"]!);
             Assert.Equal("sword", (string)oSent["items.0"]!);
             Assert.Equal("shield", (string)oSent["items.1"]!);
-            Assert.Equal("93.0", oSent["time"]!.ToJsonString());
+            Assert.Equal(["93.0", "12345678901234567891", "100000000000000000000.0"], new[] { "time", "id", "far" }.Select(k => oSent[k]!.ToJsonString()));
+            Assert.Equal(7, (int)oSent["loot.0.id"]!);
             Assert.Equal([1, 2, 3, 4], new[] { "n.0.0", "n.0.1", "n.1.0", "n.2" }.Select(k => (int)oSent[k]!));
             Assert.Equal(2, (int)oSent["kills"]!);
             Assert.True(oSent.ContainsKey("session-start") && oSent.ContainsKey("session-id") && oSent.ContainsKey("user-id"));
@@ -118,6 +120,9 @@ namespace AnalyticsHelper.Tests
             RunHelper("{\"Command\":\"Send\"}", m_sStop);
             Assert.Equal(2, DataFiles().Length);
             Assert.Empty(ReadBucket());
+            // An S3 error fails each upload the same way, and the helper goes on to the Stop.
+            RunHelper(m_sStart.Replace("analytics", "missing"), "{\"Command\":\"Send\"}", m_sStop);
+            Assert.Equal(4, DataFiles().Length);
             Directory.Delete(m_sDataPath, true);
 
             RunHelper(m_sStart,
@@ -135,12 +140,21 @@ namespace AnalyticsHelper.Tests
         [Fact]
         public void J5_StopEndsTheSession()
         {
+            // A machine in another time zone and calendar still writes UTC times.
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.CurrentCulture = new("th-TH");
             RunHelper(m_sStart, "{\"event\":\"quit\"}", m_sStop);
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
 
             JsonObject oLast = Assert.Single(ReadBucket().Values);
             Assert.Equal("quit", (string)oLast["event"]!);
             Assert.False((bool)oLast["unexpected-termination"]!);
             Assert.True(oLast.ContainsKey("session-end") && oLast.ContainsKey("session-duration"));
+            DateTime dtEnd = DateTime.Parse((string)oLast["session-end"]!, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+            Assert.InRange(DateTime.UtcNow - dtEnd, TimeSpan.Zero, TimeSpan.FromMinutes(1));
             Assert.Empty(DataFiles());
         }
 
