@@ -15,28 +15,28 @@ namespace AnalyticsHelper
         /// Throws on an unknown region name instead of returning false, so the true result only
         /// means no exception.
         /// </summary>
-        public bool InitializeConnection(StartCommand m)
+        public bool InitializeConnection(StartCommand oStartCommand)
         {
             m_ClientConfig = new()
             {
-                RegionEndpoint = RegionEndpoint.GetBySystemName(m.m_sRegionEndpoint)
+                RegionEndpoint = RegionEndpoint.GetBySystemName(oStartCommand.m_sRegionEndpoint)
             };
 
-            m_sAccessKey = m.m_sAccessID;
-            m_sSecretKey = m.m_sSecretKey;
-            m_sBucketName = m.m_sBucketName;
+            m_sAccessKey = oStartCommand.m_sAccessID;
+            m_sSecretKey = oStartCommand.m_sSecretKey;
+            m_sBucketName = oStartCommand.m_sBucketName;
 
             m_S3Client = new(m_sAccessKey, m_sSecretKey, m_ClientConfig);
             return true;
         }
-        public bool UploadData(string m, Stream n)
+        public bool UploadData(string sObjectName, Stream oStream)
         {
             // With DisconnectAWS set, every upload reports success, so callers delete spool files
             // that were never sent.
             if (Settings.Instance.m_bDisconnectAWS)
                 return true; // Return sucessful but actual don't do anything
 
-            if (n is null) return false;
+            if (oStream is null) return false;
             if (m_S3Client is null) return false;
 
             // Blocks on the async upload; an S3 or network exception counts as a failed upload,
@@ -44,7 +44,7 @@ namespace AnalyticsHelper
             bool result = false;
             try
             {
-                result = UploadStreamAsync(m_S3Client, m_sBucketName, m, n).Result;
+                result = UploadStreamAsync(m_S3Client, m_sBucketName, sObjectName, oStream).Result;
             }
             catch (Exception ex)
             {
@@ -52,7 +52,7 @@ namespace AnalyticsHelper
             }
             if (!result)
             {
-                Settings.Log("Failed to upload " + m + ".");
+                Settings.Log("Failed to upload " + sObjectName + ".");
                 return false;
             }
 

@@ -8,9 +8,9 @@ namespace AnalyticsHelper
     /// </summary>
     internal class AppPipe
     {
-        public bool StartPipe(string m)
+        public bool StartPipe(string sPipeName)
         {
-            m_sPipeName = m;
+            m_sPipeName = sPipeName;
             m_PipeClient = new NamedPipeClientStream(".", m_sPipeName, PipeDirection.In);
 
             Settings.Log("Attempting to connect to pipe...");

@@ -4,10 +4,10 @@ namespace AnalyticsHelper
     /// Base command parsed from a pipe line; m_sData defaults to empty and is not set by any parser
     /// shown.
     /// </summary>
-    internal class Command (EventCommands m, string n = "")
+    internal class Command (EventCommands eCommand, string sData = "")
     {
-        public EventCommands m_Command = m;
-        public string m_sData = n;
+        public EventCommands m_Command = eCommand;
+        public string m_sData = sData;
     }
     /// <summary>
     /// Carries the credentials and target bucket that the Start command delivers over the pipe.

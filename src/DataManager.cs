@@ -126,11 +126,11 @@ namespace AnalyticsHelper
             m_sEventDataPath = Path.Combine(startupPath, "Data") + Path.DirectorySeparatorChar;
             if (!Path.Exists(m_sEventDataPath)) Directory.CreateDirectory(m_sEventDataPath);
         }
-        public bool InitializePipe(string m)
+        public bool InitializePipe(string sPipeName)
         {
-            return m_AppPipe.StartPipe(m);
+            return m_AppPipe.StartPipe(sPipeName);
         }
-        public bool InitializeAWSConnection(StartCommand m)
+        public bool InitializeAWSConnection(StartCommand oStartCommand)
         {
             if (Settings.Instance.m_bDisconnectAWS)
             {
@@ -140,7 +140,7 @@ namespace AnalyticsHelper
                 return true;
             }
 
-            if (!m_AWSConnection.InitializeConnection(m))
+            if (!m_AWSConnection.InitializeConnection(oStartCommand))
             {
                 Settings.Log("\nERROR: Failed to establish the aws connection.");
                 return false;
@@ -307,7 +307,7 @@ namespace AnalyticsHelper
 
             m_EventRecorder.LoadUserGUID(userID);
         }
-        public string CreateNewUserGUID(string m)
+        public string CreateNewUserGUID(string sFilePath)
         {
             Guid gGUID = Guid.NewGuid();
             string sGUID = gGUID.ToString();
@@ -317,18 +317,18 @@ namespace AnalyticsHelper
             // Stored as UTF-16, matching the encoding GetExistingGUID reads with.
             byte[] data = encoding.GetBytes(sGUID);
 
-            FileStream numFile = File.Create(m);
+            FileStream numFile = File.Create(sFilePath);
             numFile.Write(data, 0, data.Length);
 
             numFile.Close();
 
             return sGUID;
         }
-        public string GetExistingGUID(string m)
+        public string GetExistingGUID(string sFilePath)
         {
             string sReturnString = "0";
 
-            FileStream numFile = File.Open(m, FileMode.Open);
+            FileStream numFile = File.Open(sFilePath, FileMode.Open);
             UnicodeEncoding encoding = new();
 
             // Whatever the file holds is used verbatim as the user ID, with no format check.

@@ -21,9 +21,9 @@ namespace AnalyticsHelper
         {
             return m_FileNameUUID.ToString();
         }
-        public void LoadUserGUID(string m)
+        public void LoadUserGUID(string sUserGUID)
         {
-            m_sUserGUID = m;
+            m_sUserGUID = sUserGUID;
         }
         /// <summary>
         /// Expects the layout OpenFile writes: IV first, then ciphertext; with encryption off the

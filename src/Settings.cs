@@ -39,14 +39,14 @@ namespace AnalyticsHelper
         {
             Instance._LoadConfig();
         }
-        public static void Log(string m)
+        public static void Log(string sMessage)
         {
             // Logging is off until config enables it, so messages before LoadConfig are never
             // printed.
             if (!Instance.m_bConsoleLogging)
                 return;
 
-            Console.WriteLine(m);
+            Console.WriteLine(sMessage);
         }
 
         private void _LoadConfig()
