@@ -237,22 +237,22 @@ namespace AnalyticsHelper
                 // and tried again on the next scan.
                 try
                 {
-                    using FileStream numFile = File.Open(file, FileMode.Open);
+                    using FileStream fileStream = File.Open(file, FileMode.Open);
                     // A file shorter than 10 bytes cannot hold even the IV plus one block, so it is
                     // treated as uploaded and deleted.
-                    if (numFile.Length < 10) // Our smallest chunk we have some event, so there cannot be anything in here.
+                    if (fileStream.Length < 10) // Our smallest chunk we have some event, so there cannot be anything in here.
                     {
-                        numFile.Close();
+                        fileStream.Close();
                         HandleLingeringFile(file, true);
                         continue;
                     }
 
-                    Stream? fileStreamDecrypted = m_EventRecorder.DecryptStream(numFile);
+                    Stream? fileStreamDecrypted = m_EventRecorder.DecryptStream(fileStream);
                     bool success = false;
                     if (fileStreamDecrypted is not null)
                         success = m_AWSConnection.UploadData(Path.GetFileName(file), fileStreamDecrypted);
 
-                    numFile.Close();
+                    fileStream.Close();
 
                     HandleLingeringFile(file, success);
                 }
@@ -271,9 +271,9 @@ namespace AnalyticsHelper
                 DateTime currentTime = DateTime.Now;
                 // Age is measured from creation time, not last write; files over 14 days old are
                 // dropped unsent.
-                DateTime lastWrite = File.GetCreationTime(sFilePath);
+                DateTime creationTime = File.GetCreationTime(sFilePath);
 
-                if (currentTime.Subtract(lastWrite).TotalDays > 14)
+                if (currentTime.Subtract(creationTime).TotalDays > 14)
                     File.Delete(sFilePath);
             }
         }
@@ -317,10 +317,10 @@ namespace AnalyticsHelper
             // Stored as UTF-16, matching the encoding GetExistingGUID reads with.
             byte[] data = encoding.GetBytes(sGUID);
 
-            FileStream numFile = File.Create(sFilePath);
-            numFile.Write(data, 0, data.Length);
+            FileStream fileStream = File.Create(sFilePath);
+            fileStream.Write(data, 0, data.Length);
 
-            numFile.Close();
+            fileStream.Close();
 
             return sGUID;
         }
@@ -328,14 +328,14 @@ namespace AnalyticsHelper
         {
             string sReturnString = "0";
 
-            FileStream numFile = File.Open(sFilePath, FileMode.Open);
+            FileStream fileStream = File.Open(sFilePath, FileMode.Open);
             UnicodeEncoding encoding = new();
 
             // Whatever the file holds is used verbatim as the user ID, with no format check.
-            using (StreamReader syst = new(numFile, encoding))
-                sReturnString = syst.ReadToEnd();
+            using (StreamReader reader = new(fileStream, encoding))
+                sReturnString = reader.ReadToEnd();
 
-            numFile.Close();
+            fileStream.Close();
 
             return sReturnString;
         }

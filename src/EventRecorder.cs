@@ -50,26 +50,26 @@ namespace AnalyticsHelper
             // stream ends.
             while (cb > 0)
             {
-                int numData = inputStream.Read(iv, pos, cb);
-                if (numData == 0)
+                int nBytesRead = inputStream.Read(iv, pos, cb);
+                if (nBytesRead == 0)
                     break;
 
-                pos += numData;
-                cb -= numData;
+                pos += nBytesRead;
+                cb -= nBytesRead;
             }
 
-            var numRead = new CryptoStream(inputStream, aes.CreateDecryptor(m_Key, iv), CryptoStreamMode.Read);
-            MemoryStream outer = new();
+            var cryptoStream = new CryptoStream(inputStream, aes.CreateDecryptor(m_Key, iv), CryptoStreamMode.Read);
+            MemoryStream decryptedStream = new();
 
             // The whole payload is buffered in memory; size is bounded by the 1 MB send trigger
             // plus one poll of data.
-            numRead.CopyTo(outer);
+            cryptoStream.CopyTo(decryptedStream);
 
-            if (outer.Length == 0)
+            if (decryptedStream.Length == 0)
                 return null;
 
-            outer.Position = 0;
-            return outer;
+            decryptedStream.Position = 0;
+            return decryptedStream;
         }
 
         public Stream? GetStream()
@@ -295,8 +295,8 @@ namespace AnalyticsHelper
 
                 if (Value.GetType().IsEquivalentTo(typeof(JsonObject)))
                 {
-                    string sJson = sAppend + Key + ".";
-                    OutputJSONNode(Value, sJson);
+                    string sPrefix = sAppend + Key + ".";
+                    OutputJSONNode(Value, sPrefix);
                 }
                 else if (Value.GetType().IsEquivalentTo(typeof(JsonArray)))
                 {

@@ -86,11 +86,11 @@ namespace AnalyticsHelper
             Log("OverideUserID: " + m_sOverrideUserID);
         }
 
-        bool GetTagBoolValue(XmlDocument xmlRef, string sStringValue, bool bDefault = false)
+        bool GetTagBoolValue(XmlDocument xmlRef, string sTagName, bool bDefault = false)
         {
             // The absolute path requires the root element to be named Settings, whatever element
             // DocumentElement is.
-            XmlNode? xmlNode = xmlRef.DocumentElement?.SelectSingleNode("/Settings/" + sStringValue);
+            XmlNode? xmlNode = xmlRef.DocumentElement?.SelectSingleNode("/Settings/" + sTagName);
             if (xmlNode is null)
                 return bDefault;
 
@@ -98,9 +98,9 @@ namespace AnalyticsHelper
             // of the constructor.
             return bool.Parse(xmlNode.InnerText);
         }
-        string GetTagStringValue(XmlDocument xmlRef, string sStringValue, string sDefault = "")
+        string GetTagStringValue(XmlDocument xmlRef, string sTagName, string sDefault = "")
         {
-            XmlNode? xmlNode = xmlRef.DocumentElement?.SelectSingleNode("/Settings/" + sStringValue);
+            XmlNode? xmlNode = xmlRef.DocumentElement?.SelectSingleNode("/Settings/" + sTagName);
             if (xmlNode is null)
                 return sDefault;
 
