@@ -292,7 +292,6 @@ namespace AnalyticsHelper
 
             // The ID persists beside the executable so every run reports the same user.
             string sFilePath = Path.Combine(startupPath, "User ID");
-            UnicodeEncoding encoding = new();
             string userID;
 
             // If it doesn't exist, make a new file and ID

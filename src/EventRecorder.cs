@@ -1,4 +1,3 @@
-using AnalyticsHelper;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -359,7 +358,7 @@ namespace AnalyticsHelper
                 // To get around this issue we stream as a raw string paired with a decimal.
 
                 // 1. Check if oNode has a decimal by converting it to string and checking:
-                bool bNodeIsDecimal = oNode.ToJsonString().IndexOf('.') != -1 ? true : false;
+                bool bNodeIsDecimal = oNode.ToJsonString().IndexOf('.') != -1;
 
                 // 2. Check if we are comparing a whole number, if so write it as given, so no digits are lost, otherwise apply
                 //decimals in a specific format:
@@ -418,8 +417,7 @@ namespace AnalyticsHelper
         {
             // Before any file is opened the start time is MaxValue, giving a large negative age
             // that never triggers a send.
-            double flTime = DateTime.Now.Subtract(m_dtRecordingBegun).TotalHours;
-            return flTime;
+            return DateTime.Now.Subtract(m_dtRecordingBegun).TotalHours;
         }
 
         private string GetDateTimeAsString(DateTime dTime)

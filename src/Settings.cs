@@ -1,4 +1,3 @@
-using AnalyticsHelper;
 using System.Xml;
 
 namespace AnalyticsHelper
@@ -80,7 +79,7 @@ namespace AnalyticsHelper
             m_sOverrideUserID = GetTagStringValue(oDataDoc, "OverrideUserID");
             // Only an override longer than one character counts; an absent tag yields an empty
             // string and no override.
-            m_bOverrideUserID = m_sOverrideUserID.Length > 1 ? true : false;
+            m_bOverrideUserID = m_sOverrideUserID.Length > 1;
 
             Log($"OverrideUserID: {m_bOverrideUserID}");
             Log("OverideUserID: " + m_sOverrideUserID);
