@@ -1,8 +1,7 @@
 namespace AnalyticsHelper
 {
     /// <summary>
-    /// Base command parsed from a pipe line; m_sData defaults to empty and is not set by any parser
-    /// shown.
+    /// Base command parsed from a pipe line; m_sData defaults to empty and is not set by any parser.
     /// </summary>
     internal class Command (EventCommands eCommand, string sData = "")
     {

@@ -86,7 +86,7 @@ namespace AnalyticsHelper
             bool bParseSuccess = false;
             Command? command = m_EventRecorder.ProcessPipeMessages(pipeResult, ref bParseSuccess);
 
-            // 4f. If we couldn't parse the above string then it isn't a command, continue with the next line of data.
+            // If we couldn't parse the above string then it isn't a command, continue with the next line of data.
             if (bParseSuccess)
             {
                 // An event line stays in the file and an unparsable line is dropped; neither
@@ -95,7 +95,7 @@ namespace AnalyticsHelper
                 return true;
             }
 
-            // 4g. Process Commands.
+            // Process Commands.
             if (command is not null)
             {
                 // A parsed event line also yields null but returns earlier; null here means an
