@@ -358,11 +358,12 @@ namespace AnalyticsHelper
                 // To get around this issue we stream as a raw string paired with a decimal.
 
                 // 1. Check if oNode has a decimal by converting it to string and checking:
-                bool bNodeIsDecimal = oNode.ToJsonString().IndexOf('.') != -1;
+                string sNodeJson = oNode.ToJsonString();
+                bool bNodeIsDecimal = sNodeJson.IndexOf('.') != -1;
 
                 // 2. Check if we are comparing a whole number, if so write it as given, so no digits are lost, otherwise apply
                 //decimals in a specific format:
-                string sValueString = bNodeIsDecimal ? FormatNumberValue(oNode.GetValue<double>(), true) : oNode.ToJsonString();
+                string sValueString = bNodeIsDecimal ? FormatNumberValue(oNode.GetValue<double>(), true) : sNodeJson;
                 m_JsonWriter.WriteRawValue(sValueString, true);
 
                 return;
